@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using TELTATRO.Common.Callers;
 using TELTATRO.FilesContext.Core.Files;
 using TELTATRO.FilesContext.Core.Keys;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
-using TELTATRO.VideoProducerContext.DataAccess.MySQL.Connections;
 using TELTATRO.VideoProducerContext.DataAccess.MySQL.Persistence;
 using MySqlConnector;
 

@@ -359,8 +359,8 @@ public sealed class MySQLStoryboardCommands : IStoryboardCommands, IStoryboardTi
             transaction,
             oldFolder,
             newFolder,
-            stampDateUpdated: true,
-            updatedBy: _caller.Name,
+            exactCase: true,
+            callerName: _caller.Name,
             now,
             token);
 
