@@ -126,7 +126,7 @@ public sealed class MediaItemTests(MariaDB database) : IClassFixture<MariaDB>
         Assert.Equal(("rename/b.png", "rename/b.png"), (renamed.RelativePath, renamed.FriendlyID));
         Assert.Equal("rename/b.png", (string?)await database.Scalar("SELECT `FriendlyID` FROM media_items WHERE `_id` = @id;", ("@id", items[0]._id)));
 
-        foreach (string path in new[] { "other/b.png", "rename/taken.png", "", "rename/" + new string('x', 700) })
+        foreach (string path in new[] { "other/b.png", "rename/taken.png", "", "rename/../b.png", "C:rename/b.png", "rename/" + new string('x', 700) })
         {
             await Assert.ThrowsAsync<ArgumentException>(() => commands.RenameFile(items[0]._id, path));
         }
