@@ -163,6 +163,13 @@ public sealed class StoryboardTests(MariaDB database) : IClassFixture<MariaDB>
         await Assert.ThrowsAsync<StoryboardTextTooLongException>(() => commands.SaveKeyframe(tooLong));
         Assert.Equal(2, (await caller.Get<IStoryboardQueries>().ByID(saved._id))!.Version);
         Assert.Equal(3L, await database.Scalar("SELECT COUNT(*) FROM keyframes WHERE `StoryboardID` = @id;", ("@id", saved._id)));
+
+        Keyframe readBeforeMove = read.Keyframes[0];
+        await commands.MoveKeyframe(added._id, 0);
+        readBeforeMove.Notes = "saved alone";
+        Assert.Equal(2, (await commands.SaveKeyframe(readBeforeMove)).Sequence);
+        Assert.Equal(0L, await database.Scalar(
+            "SELECT COUNT(*) FROM keyframes WHERE `StoryboardID` = @id AND `FriendlyID` <> CONCAT('KF-', `Sequence`);", ("@id", saved._id)));
     }
 
     [Fact]

@@ -45,9 +45,10 @@ internal static class MySQLKeyframeTable
         + string.Join(", ", ContentColumns.Select(column => $"`{column}`"));
 
     /// The statement that writes a keyframe row: a new _id inserts, an
-    /// existing one updates FriendlyID, Version and the content columns.
-    /// Sequence is part of the update only when writesSequenceOnUpdate is
-    /// true; otherwise an existing row keeps its place.
+    /// existing one updates Version and the content columns. Sequence and
+    /// FriendlyID are part of the update only when writesSequenceOnUpdate is
+    /// true; otherwise an existing row keeps its place and the FriendlyID
+    /// that goes with it.
     public static string UpsertSql(bool writesSequenceOnUpdate)
     {
         // _id is never updated, since it is the key the duplicate is found by.
@@ -61,7 +62,8 @@ internal static class MySQLKeyframeTable
             + $"{string.Join(", ", ContentColumns.Select(column => "`" + column + "`"))})\n"
             + $"            VALUES (@_id, @FriendlyID, @Version, "
             + $"{string.Join(", ", ContentColumns.Select(column => "@" + column))})\n"
-            + $"            ON DUPLICATE KEY UPDATE `FriendlyID` = VALUES(`FriendlyID`), "
+            + $"            ON DUPLICATE KEY UPDATE "
+            + (writesSequenceOnUpdate ? "`FriendlyID` = VALUES(`FriendlyID`), " : "")
             + $"`Version` = VALUES(`Version`), {string.Join(", ", toUpdate)};";
     }
 

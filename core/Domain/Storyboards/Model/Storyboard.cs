@@ -38,7 +38,10 @@ public sealed class Storyboard : PersistableEntity
 
     public CreditLedger CreditLedger { get; set; } = new();
 
-    /// <summary>Raised by every write; a save must carry the version it read.</summary>
+    /// <summary>
+    /// Raised by <c>Save</c>, <c>SaveKeyframe</c> and <c>MoveKeyframe</c>; <c>Rename</c>, <c>MoveBin</c> and
+    /// <c>MoveReferences</c> leave it as it is. A save must carry the version it read.
+    /// </summary>
     public int Version { get; set; }
 
     public DateTimeOffset DateCreated { get; set; }
