@@ -173,6 +173,8 @@ public sealed class MediaItemTests(MariaDB database) : IClassFixture<MariaDB>
         MediaItem moved = (await caller.Get<IMediaItemQueries>().ByID(replacement._id))!;
         Assert.Equal(("the caption", "late"), (moved.Caption, moved.Take!.WhatWasWrong));
         Assert.Null((await caller.Get<IMediaItemQueries>().ByID(old._id))!.Take);
+        // The copy saved before the move still names the old item, so saving it must not undo the move.
+        await Assert.ThrowsAsync<StoryboardChangedException>(() => caller.Get<IStoryboardCommands>().Save(storyboard));
         await commands.SetCaption(old._id, "kept");
         Assert.Equal(4, await commands.MoveReferences(replacement._id, old._id));
         MediaItem back = (await caller.Get<IMediaItemQueries>().ByID(old._id))!;

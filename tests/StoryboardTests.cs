@@ -209,8 +209,14 @@ public sealed class StoryboardTests(MariaDB database) : IClassFixture<MariaDB>
         IStoryboardTitleCommands titles = caller.Get<IStoryboardTitleCommands>();
         Storyboard saved = await caller.Get<IStoryboardCommands>().Save(New("Title"));
 
+        Storyboard stale = (await caller.Get<IStoryboardQueries>().ByID(saved._id))!;
+
         Assert.False(await titles.Rename(saved._id, "title", "Lower"));
         Assert.True(await titles.Rename(saved._id, "Title", "Renamed"));
+        Assert.Equal("Renamed", (await caller.Get<IStoryboardQueries>().ByID(saved._id))!.Title);
+
+        // A copy read before the rename must not put the old title back.
+        await Assert.ThrowsAsync<StoryboardChangedException>(() => caller.Get<IStoryboardCommands>().Save(stale));
         Assert.Equal("Renamed", (await caller.Get<IStoryboardQueries>().ByID(saved._id))!.Title);
     }
 

@@ -40,11 +40,12 @@ namespace TELTATRO.VideoProducerContext.DataAccess.MySQL.Domain.MediaItems
                 JSONSql("storyboards", StoryboardJSONColumns), oldText, newText, callerName, now, token);
 
             // IF keeps every column that does not equal the old id unchanged, while the OR filter
-            // limits the update to rows with at least one match.
+            // limits the update to rows with at least one match. Each of those rows' Version is raised,
+            // so a copy read before the move fails its next save instead of naming the old item again.
             string keyframeSet = string.Join(", ", KeyframeIDColumns.Select(column => $"`{column}` = IF(`{column}` = @old, @new, `{column}`)"));
             string keyframeMatch = string.Join(" OR ", KeyframeIDColumns.Select(column => "`" + column + "` = @old"));
             changed += await Execute(connection, transaction,
-                $"UPDATE keyframes SET {keyframeSet} WHERE {keyframeMatch};", oldText, newText, null, now, token);
+                $"UPDATE keyframes SET {keyframeSet}, `Version` = `Version` + 1 WHERE {keyframeMatch};", oldText, newText, null, now, token);
 
             changed += await Execute(connection, transaction,
                 JSONSql("media_items", new[] { "Take", "StyleStamp" }), oldText, newText, callerName, now, token);

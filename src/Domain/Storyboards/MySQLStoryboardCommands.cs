@@ -13,7 +13,7 @@ namespace TELTATRO.VideoProducerContext.DataAccess.MySQL.Domain.Storyboards;
 /// MySQL write-side persistence for storyboards.
 /// <para>
 /// Every save bumps the per-storyboard <c>Version</c> counter. The storyboard save,
-/// per-keyframe saves and keyframe moves all raise the same counter, so a stale copy of
+/// per-keyframe saves, keyframe moves and renames all raise the same counter, so a stale copy of
 /// the storyboard is detected on its next save.
 /// </para>
 /// <para>
@@ -298,7 +298,7 @@ public sealed class MySQLStoryboardCommands : IStoryboardCommands, IStoryboardTi
         // One statement compares and writes. The title compares byte-wise (BINARY), so the
         // expected title must match exactly, not just under a case-insensitive collation.
         await using MySqlCommand command = new(
-            "UPDATE storyboards SET `Title` = @newTitle, `DateUpdated` = @dateUpdated, `UpdatedBy` = @updatedBy\n" +
+            "UPDATE storyboards SET `Title` = @newTitle, `DateUpdated` = @dateUpdated, `UpdatedBy` = @updatedBy, `Version` = `Version` + 1\n" +
             "            WHERE `_id` = @id AND CAST(`Title` AS BINARY) = CAST(@expectedTitle AS BINARY);",
             connection);
 
@@ -312,8 +312,8 @@ public sealed class MySQLStoryboardCommands : IStoryboardCommands, IStoryboardTi
         // transaction.
         int changed = await command.ExecuteNonQueryAsync(token);
 
-        // The result is false when the id is unknown or the stored title differs. Rename does not
-        // change Version.
+        // The result is false when the id is unknown or the stored title differs. A rename raises
+        // Version, so a copy read before it fails its next Save instead of restoring the old title.
         return changed > 0;
     }
 

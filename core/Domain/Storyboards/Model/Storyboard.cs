@@ -39,8 +39,9 @@ public sealed class Storyboard : PersistableEntity
     public CreditLedger CreditLedger { get; set; } = new();
 
     /// <summary>
-    /// Raised by <c>Save</c>, <c>SaveKeyframe</c> and <c>MoveKeyframe</c>; <c>Rename</c>, <c>MoveBin</c> and
-    /// <c>MoveReferences</c> leave it as it is. A save must carry the version it read.
+    /// Raised by <c>Save</c>, <c>SaveKeyframe</c>, <c>MoveKeyframe</c> and <c>Rename</c>; <c>MoveBin</c> and
+    /// <c>MoveReferences</c> leave it as it is (<c>MoveReferences</c> raises the moved keyframes'
+    /// own <c>Version</c>). A save must carry the version it read.
     /// </summary>
     public int Version { get; set; }
 
