@@ -218,14 +218,14 @@ public sealed class MySQLMediaItemCommands
 
         MediaItem old = await MySQLMediaItemTable.Find(connection, transaction, oldMediaID, true, token)
             ?? throw new KeyNotFoundException($"No media item with id {oldMediaID} exists.");
-        MediaItem by = await MySQLMediaItemTable.Find(connection, transaction, newMediaID, true, token)
+        MediaItem replacement = await MySQLMediaItemTable.Find(connection, transaction, newMediaID, true, token)
             ?? throw new KeyNotFoundException($"No media item with id {newMediaID} exists.");
-        MediaItemChangeRules.RequireSameKindAndOwner(old, by, nameof(newMediaID));
+        MediaItemChangeRules.RequireSameKindAndOwner(old, replacement, nameof(newMediaID));
 
         // Runs inside the transaction, so if the move fails nothing is committed and no reference
         // is left half-moved. The result is the count from Run.
         int changed = await MySQLMediaReferenceMove.Run(
-            connection, transaction, old, by, _caller.Name, MySQLTimes.ToStored(Now()), token);
+            connection, transaction, old, replacement, _caller.Name, MySQLTimes.ToStored(Now()), token);
 
         await transaction.CommitAsync(token);
         return changed;

@@ -19,7 +19,7 @@ using MySqlConnector;
 /// copy, and the save is refused with a StoryboardChangedException.
 internal static class MySQLKeyframeTable
 {
-    /// The width of the video_made_with column. A longer value is refused
+    /// The width of the VideoMadeWith column. A longer value is refused
     /// before the write with a message that names the shot.
     private const int VideoMadeWithMost = 255;
     /// Every content column a keyframe is written to, in the order they are

@@ -409,11 +409,11 @@ public sealed class MySQLStoryboardCommands : IStoryboardCommands, IStoryboardTi
             }
         }
 
-        foreach (Prop sheet in storyboard.Props)
+        foreach (Prop prop in storyboard.Props)
         {
-            Mint(sheet);
+            Mint(prop);
 
-            foreach (PropState state in sheet.States)
+            foreach (PropState state in prop.States)
             {
                 Mint(state);
             }

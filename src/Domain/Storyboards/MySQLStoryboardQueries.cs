@@ -136,16 +136,16 @@ public sealed class MySQLStoryboardQueries : IStoryboardQueries
     private Storyboard MapStoryboard(MySqlDataReader reader)
     {
         String binFolder = reader.GetString(3);
-        String animaticMarks = reader.GetString(4);
+        String basePromptJSON = reader.GetString(4);
         (AnimaticApproval AnimaticApproval, Int32? AnimaticBuiltVersion) animatic =
-            AnimaticMarksColumn.Read(animaticMarks, binFolder, message => _logger.AddWarningToErrorLog(message));
+            AnimaticMarksColumn.Read(basePromptJSON, binFolder, message => _logger.AddWarningToErrorLog(message));
         Storyboard storyboard = new Storyboard
         {
             _id = reader.GetGuid(0),
             Number = reader.GetInt32(1),
             Title = reader.GetString(2),
             BinFolder = binFolder,
-            BasePrompt = ReadJSON(animaticMarks, new BasePrompt(), "BasePrompt", binFolder),
+            BasePrompt = ReadJSON(basePromptJSON, new BasePrompt(), "BasePrompt", binFolder),
             AnimaticApproval = animatic.AnimaticApproval,
             AnimaticBuiltVersion = animatic.AnimaticBuiltVersion,
             CharacterSheets = ReadJSON(reader.GetString(5), new List<CharacterSheet>(), "CharacterSheets", binFolder),
