@@ -159,7 +159,7 @@ public sealed class MySQLMediaItemCommands
         if (!MySQLMediaItemTable.FitsTheColumn(path))
         {
             throw new ArgumentException(
-                "The path is longer than 700 characters.",
+                $"The path is longer than {MySQLMediaItemTable.MaxRelativePathLength} characters.",
                 nameof(newRelativePath));
         }
 

@@ -75,7 +75,7 @@ public sealed class MySQLMediaOverlayApply : IMediaOverlayApply
             // unregistered rather than failing every bin in the ledger.
             if(!MySQLMediaItemTable.FitsTheColumn(path))
             {
-                this._logger.AddWarningToErrorLog($"The file {path} was not indexed: its path is longer than the 700 characters the media table holds.");
+                this._logger.AddWarningToErrorLog($"The file {path} was not indexed: its path is longer than the {MySQLMediaItemTable.MaxRelativePathLength} characters the media table holds.");
                 continue;
             }
 
