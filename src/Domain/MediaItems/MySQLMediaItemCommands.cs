@@ -107,7 +107,7 @@ public sealed class MySQLMediaItemCommands
 
         await UpdateIn(connection, transaction, mediaID,
             "`Take` = @take", token,
-            ("@take", (object)MediaTakeJSON.Write(take with { WhatWasWrong = whatWasWrong ?? "" })));
+            ("@take", MediaTakeJSON.Write(take with { WhatWasWrong = whatWasWrong ?? "" })));
 
         await transaction.CommitAsync(token);
     }

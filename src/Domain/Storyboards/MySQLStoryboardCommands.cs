@@ -329,10 +329,8 @@ public sealed class MySQLStoryboardCommands : IStoryboardCommands, IStoryboardTi
         await using MySqlConnection connection = await _connections.Open(token);
         await using MySqlTransaction transaction = await connection.BeginTransactionAsync(token);
 
-        const string table = "storyboards";
-
         await using MySqlCommand command = new(
-            $"UPDATE {table} SET `BinFolder` = @newBin, `DateUpdated` = @dateUpdated, `UpdatedBy` = @updatedBy\n" +
+            "UPDATE storyboards SET `BinFolder` = @newBin, `DateUpdated` = @dateUpdated, `UpdatedBy` = @updatedBy\n" +
             "            WHERE `_id` = @id AND CAST(`BinFolder` AS BINARY) = CAST(@oldBin AS BINARY);",
             connection,
             transaction);

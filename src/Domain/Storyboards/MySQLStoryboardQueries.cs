@@ -139,7 +139,7 @@ public sealed class MySQLStoryboardQueries : IStoryboardQueries
         String basePromptJSON = reader.GetString(4);
         (AnimaticApproval AnimaticApproval, Int32? AnimaticBuiltVersion) animatic =
             AnimaticMarksColumn.Read(basePromptJSON, binFolder, message => _logger.AddWarningToErrorLog(message));
-        Storyboard storyboard = new Storyboard
+        return new Storyboard
         {
             _id = reader.GetGuid(0),
             Number = reader.GetInt32(1),
@@ -163,7 +163,6 @@ public sealed class MySQLStoryboardQueries : IStoryboardQueries
                 ? new CreditLedger()
                 : ReadJSON(reader.GetString(15), new CreditLedger(), "CreditLedger", binFolder)
         };
-        return storyboard;
     }
 
     /// <summary>
@@ -200,14 +199,14 @@ public sealed class MySQLStoryboardQueries : IStoryboardQueries
         Int32 Ordinal(String column) => reader.GetOrdinal(column);
         String GetTextColumn(String column) => reader.GetString(reader.GetOrdinal(column));
         Guid? GetOptionalGuid(String column) =>
-            reader.IsDBNull(reader.GetOrdinal(column)) ? (Guid?)null : reader.GetGuid(reader.GetOrdinal(column));
+            reader.IsDBNull(reader.GetOrdinal(column)) ? null : reader.GetGuid(reader.GetOrdinal(column));
 
         // The id is read first so the JSON warnings below can name the keyframe.
         Guid id = reader.GetGuid(Ordinal("_id"));
         // Unknown names leave Source, StoryLine and Making null, while Status and ClipQuality fall
         // back to their enum's zero value. A NULL Title stays null, a NULL MusicHitNote becomes
         // "", and a NULL PictureBaseline stays null without a warning.
-        Keyframe keyframe = new Keyframe
+        return new Keyframe
         {
             _id = id,
             StoryboardID = reader.GetGuid(Ordinal("StoryboardID")),
@@ -257,12 +256,11 @@ public sealed class MySQLStoryboardQueries : IStoryboardQueries
                 ? null
                 : ReadJSON(GetTextColumn("PictureBaseline"), (PictureBaseline?)null, "PictureBaseline", $"keyframe {id}"),
             MusicHitSeconds = reader.IsDBNull(Ordinal("MusicHitSeconds"))
-                ? (Double?)null
+                ? null
                 : reader.GetDouble(Ordinal("MusicHitSeconds")),
             MusicHitNote = reader.IsDBNull(Ordinal("MusicHitNote")) ? "" : GetTextColumn("MusicHitNote"),
             Version = reader.GetInt32(Ordinal("Version"))
         };
-        return keyframe;
     }
 
     /// <summary>
